@@ -1,0 +1,7 @@
+namespace VeldaRo;
+
+public interface IBertOptimizationProcessRunner
+{
+    Task<BertOptimizationProcessResult> RunAsync(
+        BertOptimizationProcessRequest request, CancellationToken cancellationToken);
+}

@@ -1,0 +1,10 @@
+namespace VeldaRo;
+
+public enum BertUnknownStrategy
+{
+    MaximumSoftmax,
+    Energy,
+    UnknownClass,
+    EnergyOnly,
+    UnknownClassEnergy
+}

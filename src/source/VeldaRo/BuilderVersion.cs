@@ -1,0 +1,3 @@
+namespace VeldaRo;
+
+public sealed record BuilderVersion(string Name, string Folder, bool Active, string Report);
