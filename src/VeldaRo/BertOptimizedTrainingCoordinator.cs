@@ -192,7 +192,7 @@ public sealed partial class BertOptimizedTrainingCoordinator
             sourceModelPath = sourceModel,
             catalogLabels = settings.CatalogLabels,
             activeLabels = readiness.MatureLabels,
-            documentsFile = documentsPath,
+            documentsPath,
             tokenCacheFolder = Path.Combine(settings.ModelRootFolder, ".token-cache"),
             confidenceFeedback = feedback
         });

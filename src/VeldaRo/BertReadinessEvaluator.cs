@@ -75,7 +75,7 @@ public sealed class BertReadinessEvaluator
     {
         return recipe.ReadinessMode switch
         {
-            BertReadinessMode.FixedLabelCount => Math.Clamp(recipe.InitialMinimumLabels <= 0 ? 2 : recipe.InitialMinimumLabels, 2, catalogLabelCount),
+            BertReadinessMode.FixedMinimumLabels => Math.Clamp(recipe.InitialMinimumLabels <= 0 ? 2 : recipe.InitialMinimumLabels, 2, catalogLabelCount),
             BertReadinessMode.CatalogFraction => Math.Clamp((int)Math.Ceiling(catalogLabelCount * recipe.InitialCatalogFraction), 2, catalogLabelCount),
             _ => throw new ArgumentOutOfRangeException(nameof(recipe.ReadinessMode)),
         };

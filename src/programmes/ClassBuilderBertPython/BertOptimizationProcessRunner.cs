@@ -2,8 +2,8 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using MelbeTor;
-using MelbeTor.Structures;
+using CECommon;
+using CECommon.Structures;
 
 namespace VeldaRo;
 

@@ -8,7 +8,7 @@ public static class BertReplaySelector
         List<T> source = candidates.OrderBy(id, StringComparer.Ordinal).ToList();
         if (source.Count <= maximumCount)
             return source;
-        if (strategy is BertReplaySelectionStrategy.Random)
+        if (strategy is BertReplaySelectionStrategy.StableContentId)
             return source.Take(maximumCount).ToArray();
         if (strategy != BertReplaySelectionStrategy.SimHashDiversity)
             throw new ArgumentOutOfRangeException(nameof(strategy), strategy, null);

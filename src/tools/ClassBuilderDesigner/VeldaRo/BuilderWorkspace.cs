@@ -117,7 +117,7 @@ public static partial class BuilderWorkspace
 
     internal static string PublishCandidate(ModelSettings settings, string candidate, object nextState, string eventHash)
     {
-        BertOptimizedTrainingCoordinator.ValidateCandidate(candidate, requireManifest: true);
+        BertOptimizedTrainingCoordinator.ValidateCandidate(candidate, requireOnnx: true);
         WriteJson(Path.Combine(candidate, ".training-state.json"), nextState);
         var name = "version_" + eventHash[..24];
         WriteJson(Path.Combine(candidate, ".version.json"), new { name, createdUtc = DateTime.UtcNow });

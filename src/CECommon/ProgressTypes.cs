@@ -1,0 +1,3 @@
+namespace CECommon;
+
+public enum ProgressTypes { Information, Error }
