@@ -15,9 +15,12 @@ import os
 import random
 import shutil
 import sys
+import warnings
 
 import numpy as np
 import torch
+
+warnings.filterwarnings("ignore", category=UserWarning, module="torch.onnx")
 
 ALGORITHM_VERSION = "brateria-bert-optimization-v5"
 UNKNOWN = "__unknown__"
