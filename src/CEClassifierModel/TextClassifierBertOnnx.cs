@@ -38,9 +38,9 @@ public sealed class TextClassifierBertOnnx(BertModelSettings settings) : IDispos
         if (_session.OutputMetadata["logits"].Dimensions[^1] is int count and > 0 && count != settings.Labels.Count)
             throw new InvalidDataException($"The model has {count} outputs for {settings.Labels.Count} labels.");
         Encoding probe = _tokenizer.Encode("a", true, includeSpecialTokensMask: true).First();
-        int body = probe.SpecialTokensMask.TakeWhile(mask => mask == 1).Count();
-        _prefix = probe.Ids.Take(body).Select(id => (long)id).ToArray();
-        _suffix = probe.Ids.Skip(body).SkipWhile((_, index) => probe.SpecialTokensMask[body + index] == 0).Select(id => (long)id).ToArray();
+        int prefixLength = probe.SpecialTokensMask.TakeWhile(mask => mask == 1).Count();
+        _prefix = probe.Ids.Take(prefixLength).Select(id => (long)id).ToArray();
+        _suffix = probe.Ids.Skip(prefixLength).SkipWhile((_, index) => probe.SpecialTokensMask[prefixLength + index] == 0).Select(id => (long)id).ToArray();
     }
 
     /// <summary>Returns every active label ranked by probability; only the first row can be confident.</summary>

@@ -1,3 +1,5 @@
+using CEClassifierModel;
+
 namespace VeldaRo.ClassBuilder.Tests;
 
 public sealed class RuleTests : IDisposable
@@ -123,6 +125,10 @@ public sealed class RuleTests : IDisposable
         Assert.Throws<InvalidDataException>(() => BuilderWorkspace.ValidateCatalog(root, ["invoice", " letter"]));
         BuilderWorkspace.ImportBatch(root, [new("invoice", "text", "a.txt", "", "plain"), new("letter", "other", "b.txt", "", "plain")], ["invoice", "letter"]);
         Assert.Throws<InvalidDataException>(() => BuilderWorkspace.ValidateCatalog(root, []));
+        Assert.Throws<InvalidDataException>(() => ClassLocatorModelContractInspector.ValidateLabels(new([]), []));
+        Assert.Throws<InvalidDataException>(() => ClassLocatorModelContractInspector.ValidateLabels(new(["invoice", "Invoice", "letter"]), ["invoice", "letter"]));
+        Assert.Equal("The model is missing catalog labels: memo.", Assert.Throws<InvalidDataException>(() =>
+            ClassLocatorModelContractInspector.ValidateLabels(new(["invoice", "letter"]), ["invoice", "letter", "memo"])).Message);
     }
 
     [Fact]

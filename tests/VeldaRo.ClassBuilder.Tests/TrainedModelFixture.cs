@@ -64,9 +64,9 @@ public sealed class TrainedModelFixture : IDisposable
     public Task<BertOptimizedTrainingResult> Train(string root) =>
         BuilderWorkspace.TrainAsync(root, Python, new Progress<ProgressMessage>(), CancellationToken.None);
 
-    public string Copy(string source)
+    public string Copy(string source, string? target = null)
     {
-        string target = Roots.New("copy");
+        target ??= Roots.New("copy");
         foreach (string file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
         {
             string copy = Path.Combine(target, Path.GetRelativePath(source, file));

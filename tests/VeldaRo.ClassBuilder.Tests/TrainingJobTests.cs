@@ -50,7 +50,7 @@ public sealed class TrainingJobTests(TrainedModelFixture model)
     public async Task A_candidate_whose_onnx_parity_failed_is_rejected()
     {
         string root = model.NewRoot(automaticActivation: false);
-        var runner = new CopyingRunner(model.Result.PublishedModelFolder);
+        var runner = new CopyingRunner(model);
 
         var error = await Assert.ThrowsAsync<InvalidDataException>(() =>
             new BertOptimizedTrainingCoordinator(new ClassBuilderBertOptions(), runner).ProcessModelAsync(BuilderWorkspace.Load(root), CancellationToken.None));
@@ -60,17 +60,11 @@ public sealed class TrainingJobTests(TrainedModelFixture model)
     }
 
     /// <summary>Leaves a trained model as the step's output, with parity metrics that miss one document.</summary>
-    private sealed class CopyingRunner(string trained) : IBertOptimizationProcessRunner
+    private sealed class CopyingRunner(TrainedModelFixture trained) : IBertOptimizationProcessRunner
     {
         public Task<BertOptimizationProcessResult> RunAsync(BertOptimizationProcessRequest request, CancellationToken cancellationToken)
         {
-            string model = Path.Combine(request.OutputFolder, "model");
-            foreach (string file in Directory.EnumerateFiles(trained, "*", SearchOption.AllDirectories))
-            {
-                string copy = Path.Combine(model, Path.GetRelativePath(trained, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-                File.Copy(file, copy);
-            }
+            string model = trained.Copy(trained.Result.PublishedModelFolder, Path.Combine(request.OutputFolder, "model"));
             string manifest = Path.Combine(model, "benchmark-manifest.json");
             var values = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(manifest))!;
             values["onnxValidation"] = new System.Text.Json.Nodes.JsonObject { ["documents"] = 2, ["top1Matches"] = 1, ["maximumAbsoluteLogitDifference"] = 0.0 };
