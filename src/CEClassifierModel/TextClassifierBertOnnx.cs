@@ -35,8 +35,6 @@ public sealed class TextClassifierBertOnnx(BertModelSettings settings) : IDispos
     {
         _tokenizer = Tokenizer.FromFile(Path.Combine(settings.ModelFolder, "onnx", "tokenizer.json"));
         _session = new InferenceSession(Path.Combine(settings.ModelFolder, "onnx", "model.onnx"));
-        if (_session.OutputMetadata["logits"].Dimensions[^1] is int count and > 0 && count != settings.Labels.Count)
-            throw new InvalidDataException($"The model has {count} outputs for {settings.Labels.Count} labels.");
         Encoding probe = _tokenizer.Encode("a", true, includeSpecialTokensMask: true).First();
         int prefixLength = probe.SpecialTokensMask.TakeWhile(mask => mask == 1).Count();
         _prefix = probe.Ids.Take(prefixLength).Select(id => (long)id).ToArray();

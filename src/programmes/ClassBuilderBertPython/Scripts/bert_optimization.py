@@ -90,12 +90,11 @@ def pool(logits, pooling, first_weight):
 
 
 class Trainer:
-    def __init__(self, request, output):
+    def __init__(self, request):
         from transformers import AutoModelForSequenceClassification, AutoTokenizer
 
         self.request = request
         self.recipe = recipe = request["recipe"]
-        self.output = output
         self.catalog = list(request["catalogLabels"])
         self.active = list(request["activeLabels"])
         self.labels = self.catalog + ([UNKNOWN] if recipe["unknownStrategy"] in UNKNOWN_STRATEGIES else [])
@@ -405,7 +404,7 @@ class Trainer:
 def train(request, output):
     with open(request["documentsPath"], encoding="utf-8") as handle:
         documents = [json.loads(line) for line in handle if line.strip()]
-    trainer = Trainer(request, output)
+    trainer = Trainer(request)
     train_documents, validation, calibration, carved = trainer.split(documents)
     if not train_documents or not calibration:
         raise RuntimeError("Training needs train and calibration documents.")
@@ -439,7 +438,7 @@ def train(request, output):
         "energyThreshold": energy,
     }
     write_json(os.path.join(folder, "benchmark-manifest.json"), manifest)
-    write_json(os.path.join(output, "result.json"), {"success": True, "mode": "train", "modelPath": folder, "onnxValidation": parity})
+    write_json(os.path.join(output, "result.json"), {"success": True, "mode": "train", "modelPath": folder})
     print(f"Model written to {folder}; ONNX parity {parity['top1Matches']}/{parity['documents']}.", flush=True)
 
 
