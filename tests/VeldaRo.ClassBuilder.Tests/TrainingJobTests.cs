@@ -59,6 +59,25 @@ public sealed class TrainingJobTests(TrainedModelFixture model)
         Assert.Empty(BuilderWorkspace.Versions(root));
     }
 
+    [Fact]
+    public async Task Publishing_the_step_output_keeps_the_previous_output_until_the_new_one_is_in_place()
+    {
+        string published = Path.Combine(model.Roots.New("event"), "operation");
+        Directory.CreateDirectory(published);
+        File.WriteAllText(Path.Combine(published, "result.json"), "previous");
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(250));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            BertOptimizationProcessRunner.PublishDirectoryWithRetryAsync(published + ".staging-gone", published, cancel.Token));
+
+        Assert.Equal("previous", File.ReadAllText(Path.Combine(published, "result.json")));
+        string staging = Directory.CreateDirectory(published + ".staging-new").FullName;
+        File.WriteAllText(Path.Combine(staging, "result.json"), "new");
+        await BertOptimizationProcessRunner.PublishDirectoryWithRetryAsync(staging, published, CancellationToken.None);
+        Assert.Equal("new", File.ReadAllText(Path.Combine(published, "result.json")));
+        Assert.Equal([published], Directory.GetDirectories(Path.GetDirectoryName(published)!));
+    }
+
     /// <summary>Leaves a trained model as the step's output, with parity metrics that miss one document.</summary>
     private sealed class CopyingRunner(TrainedModelFixture trained) : IBertOptimizationProcessRunner
     {

@@ -82,6 +82,8 @@ public sealed class BertOptimizationProcessRunner : IBertOptimizationProcessRunn
 
             startInfo.ArgumentList.Add("-I");
             startInfo.ArgumentList.Add("-B");
+            startInfo.ArgumentList.Add("-X");      // -I ignores PYTHON* variables, so UTF-8 mode is set here.
+            startInfo.ArgumentList.Add("utf8");
             startInfo.ArgumentList.Add(script);
 
             startInfo.Environment["BRATERIA_TRAINING_DEVICE"]   = _options.Device;
@@ -183,19 +185,25 @@ public sealed class BertOptimizationProcessRunner : IBertOptimizationProcessRunn
     internal static async Task PublishDirectoryWithRetryAsync(string stagingFolder, string publishedFolder, CancellationToken cancellationToken)
     {
         Exception? lastError = null;
+        // The old output is moved aside, not deleted, until the new one is in place.
+        string previousFolder = publishedFolder + ".previous-" + Guid.NewGuid().ToString("N");
         for (int attempt = 0; attempt < 10; attempt++)
         {
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
                 if (Directory.Exists(publishedFolder))
-                    Directory.Delete(publishedFolder, recursive: true);
+                    Directory.Move(publishedFolder, previousFolder);
                 Directory.Move(stagingFolder, publishedFolder);
+                if (Directory.Exists(previousFolder))
+                    try { Directory.Delete(previousFolder, recursive: true); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                 return;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 lastError = ex;
+                if (Directory.Exists(previousFolder) && !Directory.Exists(publishedFolder))
+                    Directory.Move(previousFolder, publishedFolder);
                 if (attempt == 9) break;
                 await Task.Delay(TimeSpan.FromMilliseconds(100 * Math.Pow(2, attempt)), cancellationToken).ConfigureAwait(false);
             }
@@ -252,7 +260,7 @@ public sealed class BertOptimizationProcessRunner : IBertOptimizationProcessRunn
             }
             return byLabel.EnumerateObject().All(property => split.TrainingByLabel.TryGetValue(property.Name, out int expected) && property.Value.TryGetInt32(out int actual) && expected == actual);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or NotSupportedException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or NotSupportedException or KeyNotFoundException or InvalidOperationException)
         {
             return false;
         }
@@ -307,7 +315,7 @@ public sealed class BertOptimizationProcessRunner : IBertOptimizationProcessRunn
                                         requiredTopN: requestRoot.TryGetProperty("topN", out var topNElement) && topNElement.TryGetInt32(out int topN) ? topN : 0);
             return expectedOutputs.Count == actualOutputs.Count && expectedOutputs.All(item => actualOutputs.TryGetValue(item.Key, out string? actual) && string.Equals(item.Value, actual, StringComparison.Ordinal));
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or NotSupportedException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or NotSupportedException or KeyNotFoundException or InvalidOperationException)
         {
             return false;
         }
@@ -445,14 +453,13 @@ public sealed class BertOptimizationProcessRunner : IBertOptimizationProcessRunn
 
     private static void AppendModelIdentity(IncrementalHash hash, string modelFolder)
     {
-        foreach (string name in new[] { "config.json", "benchmark-manifest.json", "tokenizer.json" })
+        foreach (string name in new[] { "config.json", "benchmark-manifest.json", "tokenizer.json", Path.Combine("onnx", "model.onnx") })
         {
             string path = Path.Combine(modelFolder, name);
             if (File.Exists(path)) AppendFile(hash, path);
         }
-        string weights = Path.Combine(modelFolder, "model.safetensors");
-        if (!File.Exists(weights)) weights = Path.Combine(modelFolder, "pytorch_model.bin");
-        if (File.Exists(weights)) AppendFile(hash, weights);
+        foreach (string weights in Directory.EnumerateFiles(modelFolder, "model*.safetensors").Concat(Directory.EnumerateFiles(modelFolder, "pytorch_model*.bin")).Order(StringComparer.Ordinal))
+            AppendFile(hash, weights);
     }
 
     private static void AppendFile(IncrementalHash hash, string path)
