@@ -208,7 +208,7 @@ public sealed class BertOptimizationProcessRunner : IBertOptimizationProcessRunn
                 await Task.Delay(TimeSpan.FromMilliseconds(100 * Math.Pow(2, attempt)), cancellationToken).ConfigureAwait(false);
             }
         }
-        throw new IOException($"Could not atomically publish BERT output '{publishedFolder}' after {10} attempts.", lastError);
+        throw new IOException($"Could not atomically publish BERT output '{publishedFolder}' after 10 attempts.", lastError);
     }
 
     internal static bool CanResumeCompletedTrainingWithPrunedSource(BertOptimizationProcessRequest request)

@@ -260,7 +260,7 @@ public sealed partial class BertOptimizedTrainingCoordinator
             .GroupBy(d => d.GroupId!, StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => g.Select(d => d.Id).ToArray(), StringComparer.Ordinal);
 
-        string? onDeclaredGroup(OptimizedSourceDocument document)
+        string? DeclaredGroupSplit(OptimizedSourceDocument document)
         {
             if (string.IsNullOrWhiteSpace(document.GroupId))
                 return null;
@@ -276,7 +276,7 @@ public sealed partial class BertOptimizedTrainingCoordinator
         }
 
         foreach (var document in documents)
-            onDeclaredGroup(document);
+            DeclaredGroupSplit(document);
 
         foreach (var label in documents.GroupBy(
             document => document.Label,
@@ -323,7 +323,7 @@ public sealed partial class BertOptimizedTrainingCoordinator
                     .Select(candidate => assignments[candidate.Id].Split)
                     .Distinct(StringComparer.Ordinal)
                     .ToArray();
-                string? declaredSplit = onDeclaredGroup(document);
+                string? declaredSplit = DeclaredGroupSplit(document);
                 if (declaredSplit != null)
                     splits = splits.Append(declaredSplit).Distinct().ToArray();
                 if (splits.Length > 1)
