@@ -1,6 +1,6 @@
 """The BERT optimization training step of VeldaRo ClassBuilder.
 
-python -I -B bert_optimization.py --mode train --request REQUEST --output OUTPUT
+python -I -B -X utf8 bert_optimization.py --mode train --request REQUEST --output OUTPUT
 
 Reads the request and documents that BertOptimizedTrainingCoordinator writes, fine-tunes the base or
 source model with every recipe field, exports ONNX, measures ONNX parity against torch, calibrates
